@@ -14,9 +14,7 @@ using QuaraNo.Cms.FileStorage.Api.Entities;
 using QuaraNo.Cms.FileStorage.Api.Exceptions;
 using QuaraNo.Cms.FileStorage.Api.Extensions;
 using QuaraNo.Cms.FileStorage.Api.Nodes;
-using QuaraNo.Cms.Media;
 using QuaraNo.Cms.Mimetype;
-using QuaraNo.Cms.Router;
 using QuaraNo.Cms.Session;
 using QuaraNo.Cms.TrackMutations;
 using QuaraNo.Common.Caching;
@@ -215,6 +213,8 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
             }
         }
 
+        // The typed Content hides the base one that IFileStorageDirectoryInfoModel reads.
+        ((FileStorageDirectoryInfoModel)info).Content = [.. info.Content];
         return info;
     }
 
@@ -348,12 +348,12 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
             foundNode = found;
         } while (!list.IsEmpty());
 
-        // A path ending on a folder yields a light entity with only id, name and type taken from
-        // the cache, not a full row.
+        // A path ending on a folder yields a light entity with only id, parent, name and type taken
+        // from the cache, not a full row.
         return new FileStorageEntity
         {
             Id = foundNode.Node.FkNode,
-            PkId = foundNode?.Node.FkNode,
+            PkId = foundNode.Node.FkParentNode,
             Name = foundNode.Node.Name,
             NodeType = eFileStorageNodeType.Dir,
         };
@@ -402,7 +402,7 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
         }
 
         if (!ValidateWriteAccess(entityHelper, context, parentEntity))
-            throw new AccessDeniedException(parentEntity);
+            throw new AccessDeniedException(parentEntity?.Id);
 
         var entity = new FileStorageEntity { Name = name };
         entity.PkId = parentEntity?.Id;
@@ -869,10 +869,10 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
         // Restricted folders are further limited to their owner account, the owner group or the
         // system account, on top of normal write access.
         if (entity.NodeType == eFileStorageNodeType.Dir && !AllowedByOwnershipRole(requestContext, entity))
-            throw new AccessDeniedException(entity);
+            throw new AccessDeniedException(entity.Id);
 
         if (entity.NodeType == eFileStorageNodeType.Dir && !ValidateWriteAccess(entityHelper, requestContext, entity))
-            throw new AccessDeniedException(entity);
+            throw new AccessDeniedException(entity.Id);
 
         // A node already marked deleted fails instead of being deleted again; children are only
         // fetched when not yet deleted, so this mostly guards the node passed in first.

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using QuaraNo.Cms.FileStorage.Api.Entities;
 
 namespace QuaraNo.Cms.FileStorage.Api.Common
 {

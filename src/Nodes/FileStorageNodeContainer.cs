@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using QuaraNo.Cms.FileStorage.Api.Common;
 using QuaraNo.Cms.FileStorage.Api.Entities;
+using QuaraNo.Cms.FileStorage.Api.Exceptions;
 
 namespace QuaraNo.Cms.FileStorage.Api.Nodes
 {

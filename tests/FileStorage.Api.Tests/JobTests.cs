@@ -152,6 +152,7 @@ public class JobTests
         Assert.Equal((first.Id, 2u), (second.Id, second.Revision));
         Assert.Equal("two!", File.ReadAllText(second.GetProposedFileInfo(host.Storage).FullName));
         Assert.Equal(first.Id, host.Rows("a.txt").Single(r => r.PkHistory != null).PkHistory);
+        Assert.Equal("one", File.ReadAllText(Path.Combine(host.Root, "FileStorage", first.Id.ToString(), "1")));
         Assert.Equal(2u, host.Messages.OfType<NodeUpdateMessage>().Last().Revision);
         using var helper = EntityHelper.Create();
         Assert.Equal([2u, 1u], host.Storage.GetFileRevisions(helper, host.Admin, first.Id).Select(r => r.Revision));

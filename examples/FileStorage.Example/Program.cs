@@ -68,6 +68,7 @@ using (var helper = EntityHelper.Create())
     storage.AddFile(helper, context, folder, new TempFileInfoActivity { TemporaryFile = upload, Filename = file.Name });
     helper.Commit();
 }
+upload.Directory!.Delete(true);
 
 Console.WriteLine($"Folder {folder.Name} (id {folder.Id}) in {dataFolder}");
 foreach (var node in storage.GetDirectoryContent(context, folder.Id).Content)

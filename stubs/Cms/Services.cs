@@ -87,9 +87,7 @@ namespace QuaraNo.Cms.Download
 
     public abstract class DownloadRequestBase
     {
-        protected DownloadRequestBase(ISessionContainer session) => Session = session;
-
-        protected ISessionContainer Session { get; }
+        protected DownloadRequestBase(ISessionContainer session) { }
 
         public abstract string Filename { get; }
 

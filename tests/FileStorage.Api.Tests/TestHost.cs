@@ -106,7 +106,7 @@ public sealed class TestHost : IDisposable, IMessageBroker, ILogger
 
     public TempFileInfoActivity TempFile(string name, string content)
     {
-        var file = new FileInfo(Path.Combine(Directory.CreateTempSubdirectory("upload-").FullName, name));
+        var file = new FileInfo(Path.Combine(Directory.CreateDirectory(Path.Combine(Root, "upload", Path.GetRandomFileName())).FullName, name));
         File.WriteAllText(file.FullName, content);
         return new TempFileInfoActivity { TemporaryFile = file, Filename = name };
     }

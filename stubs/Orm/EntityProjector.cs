@@ -16,10 +16,9 @@ public class EntityProjectorMapping<T> where T : new()
     /// </summary>
     public List<T> Merge(EntityHelper helper, Query query)
     {
-        var fields = Projection.Fields.ToList();
         var result = new List<T>();
         var seen = new Dictionary<(Projection, object, object), object>();
-        foreach (var row in helper.Read(query, fields))
+        foreach (var row in helper.Read(query, Projection.Fields))
             Projection.Add(row, 0, null, result, seen);
         return result;
     }
@@ -45,7 +44,7 @@ internal class Projection
     private readonly List<(PropertyInfo Property, Projection Item)> lists = new();
     private int key = -1;
 
-    internal IEnumerable<EntityField> Fields => values.Select(v => v.Field).Concat(lists.SelectMany(l => l.Item.Fields));
+    internal List<EntityField> Fields { get; private set; }
 
     internal static Projection FromModel(Type type)
     {
@@ -68,6 +67,7 @@ internal class Projection
                 projection.lists.Add((property, FromModel(property.PropertyType.GetGenericArguments()[0])));
             }
         }
+        projection.Fields = projection.values.Select(v => v.Field).Concat(projection.lists.SelectMany(l => l.Item.Fields)).ToList();
         return projection;
     }
 
@@ -98,7 +98,7 @@ internal class Projection
                 property.SetValue(model, list = (IList)Activator.CreateInstance(property.PropertyType));
             if (list != null)
                 item.Add(row, offset, model, list, seen);
-            offset += item.Fields.Count();
+            offset += item.Fields.Count;
         }
     }
 

@@ -241,7 +241,7 @@ public class JobTests
 
         model.SetAuthorizationRoles(host.Admin);
 
-        Assert.Equal(["Admin (main)", "Editor 9 (main)", "Editor 10 (main)"], model.Roles.Select(r => r.Label));
+        Assert.Equal(["Admin (main)", "Staff 9 (main)", "Staff 10 (main)"], model.Roles.Select(r => r.Label));
         Assert.Equal([host.EditorRole.Id], host.Editor.GetAuthorizationsRoles().Select(r => r.Id));
         model.ValidateAuthorized(host.Admin);
         Assert.Throws<QuaraNo.Cms.Authentication.NotAuthorizedException>(() => model.ValidateAuthorized(host.Editor));

@@ -54,8 +54,8 @@ public sealed class TestHost : IDisposable, IMessageBroker, ILogger
         using (var helper = EntityHelper.Create())
         {
             AdminRole = Role(helper, nameof(CmsAuthorizationRoles.SystemAdmin), "Admin");
-            EditorRole = Role(helper, "Editor", "Editor 10");
-            ReaderRole = Role(helper, "Reader", "Editor 9");
+            EditorRole = Role(helper, "Editor", "Staff 10");
+            ReaderRole = Role(helper, "Reader", "Staff 9");
         }
 
         var configuration = new ConfigurationBuilder()

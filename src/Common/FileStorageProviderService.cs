@@ -297,12 +297,14 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
         if (newPath[0] == '/')
             newPath.Remove(0, 1);
 
+        // An input that is only "/" or empty leaves no characters and so no segments.
+        if (newPath.Length == 0)
+            return [];
+
         var end = newPath.Length - 1;
         if (newPath[end] == '/')
             newPath.Remove(end, 1);
 
-        // An input that is only "/" or empty leaves no characters, so the index above throws
-        // before the split.
         return (new List<string>(newPath.ToString().ToString().Split('/')));
     }
 
@@ -440,9 +442,9 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
             if (string.IsNullOrEmpty(name))
                 throw new ArgumentNullException();
 
-            // Existing live segments are reused; only missing ones are created, and write access
+            // Existing live folders are reused; only missing ones are created, and write access
             // is checked on each parent at that point.
-            folder = entityHelper.FetchEntity<FileStorageEntity>(FileStorageFields.Name == name & FileStorageFields.PkId == parentFolder?.Id & FileStorageFields.PkHistory == null & (FileStorageFields.Deleted == null | FileStorageFields.Deleted == 0));
+            folder = entityHelper.FetchEntity<FileStorageEntity>(FileStorageFields.Name == name & FileStorageFields.PkId == parentFolder?.Id & FileStorageFields.NodeType == eFileStorageNodeType.Dir & FileStorageFields.PkHistory == null & (FileStorageFields.Deleted == null | FileStorageFields.Deleted == 0));
             if (!folder.Exists())
             {
                 if (!ValidateWriteAccess(entityHelper, requestContext, parentFolder))
@@ -578,8 +580,9 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
         var lockOnId = fileEntity.Exists() ? fileEntity.Id : directory.Exists() ? directory.Id : 0;
         FileStorageEntityLock.DefaultWaitForLock(lockOnId, _ =>
         {
-            // The existence check was made before the lock, so a file created by another upload
-            // while waiting is not seen and a second current row with the same name can result.
+            // Checked again under the lock, so a file stored by another upload while waiting is
+            // replaced rather than a second current row with the same name created.
+            fileEntity = entityHelper.FetchEntity<FileStorageEntity>(query);
             resultEntity = fileEntity.Exists()
                 ? OverwriteFile(entityHelper, requestContext, fileEntity, file)
                 : StoreNewFile(entityHelper, requestContext, directory, file, filename);
@@ -596,9 +599,12 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
             {
                 if (MessageBroker != null)
                 {
-                    // Outside a transaction this handler is never raised, so no update is
-                    // published.
-                    entityHelper.OnCommitSuccesfull += () => PushNodeUpdate(fkNode, revision);
+                    // Outside a transaction the row is already stored, so the update goes out at
+                    // once.
+                    if (entityHelper.InTransaction)
+                        entityHelper.OnCommitSuccesfull += () => PushNodeUpdate(fkNode, revision);
+                    else
+                        PushNodeUpdate(fkNode, revision);
                 }
             }
         }
@@ -888,18 +894,19 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
             case eFileStorageNodeType.Dir:
                 entity.Deleted = true;
                 entity.DateModified = DateTime.Now;
-                // The result is true when any row in the walk saved OK, even if others did not.
-                if (entityHelper.Save(entity).OK)
-                    result = true;
 
-                // Only files are fetched as children; the walk goes one level below the folder and
-                // sub-folders are not visited.
-                var children = entityHelper.FetchCollection<FileStorageEntity>(FileStorageFields.PkId == entity.Id & FileStorageFields.NodeType == eFileStorageNodeType.File & FileStorageFields.PkHistory == null & (FileStorageFields.Deleted == null | FileStorageFields.Deleted == false));
+                // Files and sub-folders are fetched as children and deleted first, while this
+                // folder still stands for their access checks.
+                var children = entityHelper.FetchCollection<FileStorageEntity>(FileStorageFields.PkId == entity.Id & FileStorageFields.PkHistory == null & (FileStorageFields.Deleted == null | FileStorageFields.Deleted == false));
                 foreach (var child in children)
                 {
                     if (DeleteEntityRecursive(entityHelper, child, requestContext, loop))
                         result = true;
                 }
+
+                // The result is true when any row in the walk saved OK, even if others did not.
+                if (entityHelper.Save(entity).OK)
+                    result = true;
                 break;
             case eFileStorageNodeType.File:
                 entity.Deleted = true;
@@ -1039,6 +1046,8 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
                     .AddGroupingAndFields(projector);
 
         var projectedEntity = projector.Merge(entityHelper, query).FirstOrDefault();
+        if (projectedEntity == null)
+            return null;
 
         var access = ValidateAccess(requestContext, projectedEntity.FkNode);
         if (access != FileStorageAccess.Write)
@@ -1070,6 +1079,10 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
             throw new Exception("Not authorized");
 
         var entity = entityHelper.FetchEntity<FileStorageAccessEntity>(FileStorageAccessFields.Id == model.Id);
+        // An existing entry is moved only when its own folder may be written too.
+        if (entity.Exists() && ValidateAccess(requestContext, entity.FkFileStorage) != FileStorageAccess.Write)
+            throw new Exception("Not authorized");
+
         entity ??= new FileStorageAccessEntity
         {
             DateCreated = DateTime.Now
@@ -1202,7 +1215,7 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
                 // has to find children that are already marked deleted.
                 var children = entityHelper.FetchCollection<FileStorageEntity>(FileStorageFields.PkId == entity.Id & FileStorageFields.PkHistory == null);
                 foreach (var child in children)
-                    PurgeEntitiesRecursive(entityHelper, requestContext, child, child.Deleted.GetValueOrDefault() | parentDeleted, loopDetector);
+                    PurgeEntitiesRecursive(entityHelper, requestContext, child, child.Deleted.GetValueOrDefault() | entity.Deleted.GetValueOrDefault() | parentDeleted, loopDetector);
 
                 // Children are handled first; a live folder stays but can still lose deleted
                 // content below it.

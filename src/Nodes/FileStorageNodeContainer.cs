@@ -84,7 +84,7 @@ namespace QuaraNo.Cms.FileStorage.Api.Nodes
             if(!TopPermissions.IsEmpty())
             {
                 highestPermission = FileStorageRelation.MatchPermissions(requestContext, 
-                    TopPermissions.Where(p => p.Inherit == true).ToList()
+                    TopPermissions.Where(p => p.Inherit != false).ToList()
                 );
             }
 
@@ -166,8 +166,9 @@ namespace QuaraNo.Cms.FileStorage.Api.Nodes
                 }
             }
 
-            // Runs after all links exist so a deleted folder's whole subtree is marked deleted.
-            MarkDeletedRecursively(topLevelNodes, false);
+            // Runs after all links exist, from every folder without a parent (roots, orphans and
+            // loop ends), so a deleted folder's whole subtree is marked deleted.
+            MarkDeletedRecursively(lookup.Values.Where(n => n.ParentNode == null).ToList(), false);
 
             RootNodes = topLevelNodes;
             NodesById = lookup!;

@@ -69,6 +69,10 @@ public class JobTests
 
         Assert.Equal(year.Id, again.PkId);
         Assert.Equal(["docs", "2024", "june"], host.Storage.DirectoryNodes.GetPath(again.Id).Select(n => n.Name));
+
+        host.Upload(null, "notes");
+        var underFileName = host.Storage.CreateDirectory(helper, host.Admin, ["notes", "a"]);
+        Assert.Equal(["notes", "a"], host.Storage.DirectoryNodes.GetPath(underFileName.Id).Select(n => n.Name));
     }
 
     [Fact]
@@ -178,12 +182,13 @@ public class JobTests
         using var host = new TestHost();
         var folder = host.Folder("docs");
         var file = host.Upload(folder, "a.txt");
+        host.Upload(host.Folder("sub", folder), "b.txt");
+        host.Grant(folder, host.EditorRole, FileStorageAccess.Write);
         using var helper = EntityHelper.Create();
 
-        Assert.True(host.Storage.DeleteEntity(helper, folder.Id, host.Admin));
+        Assert.True(host.Storage.DeleteEntity(helper, folder.Id, host.Editor));
 
-        Assert.True(host.Rows("a.txt").Single().Deleted);
-        Assert.True(host.Rows("docs").Single().Deleted);
+        Assert.All(new[] { "a.txt", "docs", "sub", "b.txt" }, name => Assert.True(host.Rows(name).Single().Deleted));
         Assert.True(file.GetProposedFileInfo(host.Storage).Exists);
         Assert.Empty(host.Storage.List(helper, host.Admin));
     }
@@ -212,6 +217,14 @@ public class JobTests
         Assert.Empty(host.Rows("path.txt").Concat(host.Rows("id.txt")).Concat(host.Rows("root.txt")));
         Assert.Single(host.Rows("keep.txt"));
         Assert.True(keep.GetProposedFileInfo(host.Storage).Exists);
+
+        var deleted = host.Folder("deleted");
+        host.Upload(host.Folder("live", deleted), "in-live.txt");
+        host.Run(h => h.UpdateDirect(new FileStorageEntity { Deleted = true }, FileStorageFields.Id == deleted.Id));
+        helper.Transaction();
+        host.Storage.Purge(helper, host.Admin, deleted.Id);
+        helper.Commit();
+        Assert.Empty(host.Rows("live").Concat(host.Rows("in-live.txt")));
     }
 
     [Fact]

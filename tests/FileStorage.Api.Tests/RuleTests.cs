@@ -59,11 +59,15 @@ public class RuleTests
         using var host = new TestHost();
         var folder = host.Folder("docs");
         host.Grant(null, host.ReaderRole, FileStorageAccess.Read);
-        host.Grant(null, host.EditorRole, FileStorageAccess.Write, inherit: false);
+        var editorGrant = host.Grant(null, host.EditorRole, FileStorageAccess.Write, inherit: false);
 
         Assert.Equal(FileStorageAccess.Read, host.Storage.ValidateAccess(host.Reader, folder.Id));
         Assert.Equal(FileStorageAccess.Write, host.Storage.ValidateAccess(host.Editor, null));
         Assert.Equal(FileStorageAccess.Denied, host.Storage.ValidateAccess(host.Editor, folder.Id));
+
+        host.Run(h => h.UpdateDirect(new FileStorageAccessEntity { Inherit = null }, FileStorageAccessFields.Id == editorGrant.Id));
+        host.Storage.ResetCache();
+        Assert.Equal(FileStorageAccess.Write, host.Storage.ValidateAccess(host.Editor, folder.Id));
     }
 
     [Fact]
@@ -85,11 +89,15 @@ public class RuleTests
         var x = host.Folder("x");
         var y = host.Folder("y", x);
         host.Grant(y, host.ReaderRole, FileStorageAccess.Read);
+        var underOrphan = host.Folder("c", host.Folder("orphan"));
+        host.Grant(underOrphan, host.ReaderRole, FileStorageAccess.Read);
         host.Run(h => h.UpdateDirect(new FileStorageEntity { PkId = y.Id }, FileStorageFields.Id == x.Id));
+        host.Run(h => h.UpdateDirect(new FileStorageEntity { PkId = 999 }, FileStorageFields.Id == underOrphan.PkId));
         host.Run(h => h.UpdateDirect(new FileStorageEntity { Deleted = true }, FileStorageFields.Id == a.Id));
         host.Storage.ResetCache();
 
         Assert.ThrowsAny<Exception>(() => host.Storage.ValidateAccess(host.Reader, b.Id));
+        Assert.ThrowsAny<Exception>(() => host.Storage.ValidateAccess(host.Reader, underOrphan.Id));
         Assert.Equal(FileStorageAccess.Read, host.Storage.ValidateAccess(host.Reader, x.Id));
         Assert.Single(host.Storage.DirectoryNodes.Debug().CirculairReference);
         Assert.Throws<NodeNotFoundException>(() => host.Storage.DirectoryNodes.GetPath(a.Id));
@@ -148,6 +156,7 @@ public class RuleTests
         Assert.Equal(c.Id, host.Storage.GetNode(helper, host.Admin, "a", "/B/c/").Id);
         Assert.Equal(file.Id, host.Storage.GetNode(helper, host.Admin, "a/b/c/d.txt").Id);
         Assert.Null(host.Storage.GetNode(helper, host.Admin, "a/x/c"));
+        Assert.Null(host.Storage.GetNode(helper, host.Admin, "/"));
         Assert.Null(host.Storage.GetNode(helper, host.Admin, "e/c/d.txt"));
         Assert.Null(host.Storage.GetFile(helper, host.Admin, "a/x/d.txt"));
     }
@@ -170,6 +179,23 @@ public class RuleTests
         host.Storage.DeleteEntity(helper, first.Id, host.Admin);
         Assert.Empty(host.Rows("a.txt"));
         Assert.False(Directory.Exists(directory.FullName));
+    }
+
+    [Fact]
+    public void Upload_of_a_name_stored_while_waiting_for_the_lock_becomes_its_next_revision()
+    {
+        var racing = new RacingLock();
+        using var host = new TestHost(entityLock: racing);
+        var folder = host.Folder("docs");
+        using var helper = EntityHelper.Create();
+        helper.Transaction();
+        racing.Before = () => host.Storage.AddFile(helper, host.Admin, folder, host.TempFile("a.txt", "one"));
+
+        var second = host.Storage.AddFile(helper, host.Admin, folder, host.TempFile("a.txt", "two"));
+        helper.Commit();
+
+        Assert.Equal(2u, second.Revision);
+        Assert.Single(host.Rows("a.txt"), r => r.PkHistory == null);
     }
 
     [Fact]
@@ -221,6 +247,9 @@ public class RuleTests
         Assert.Equal(FileStorageAccess.Read, host.Grant(folder, host.EditorRole, FileStorageAccess.Read, context: host.Editor).Access);
         Assert.ThrowsAny<Exception>(() => host.Grant(folder, host.AdminRole, FileStorageAccess.Write, context: host.Editor));
         Assert.ThrowsAny<Exception>(() => host.Grant(folder, host.ReaderRole, FileStorageAccess.Write, context: host.Reader));
+        var other = host.Grant(host.Folder("other"), host.ReaderRole, FileStorageAccess.Read);
+        Assert.ThrowsAny<Exception>(() => host.Storage.PermissionsSave(host.Editor, new SimpleFileStoragePermissionsViewModel { Id = other.Id, FkNode = folder.Id, FkAuthentication = host.EditorRole.Id, Access = FileStorageAccess.Write }));
+        Assert.Equal(other.FkNode, host.Storage.PermissionsDetails(host.Admin, other).FkNode);
         Assert.Throws<NotAuthorizedException>(() => host.Storage.PermissionsOverview(host.Reader, new PermissionsAutoloadModel { FkNode = folder.Id }));
         Assert.ThrowsAny<Exception>(() => host.Upload(folder, "a.txt", context: host.Reader));
     }

@@ -38,7 +38,7 @@ public sealed class TestHost : IDisposable, IMessageBroker, ILogger
     public readonly CmsRequestContext Admin, Editor, Reader, Nobody, System;
     public readonly IServiceProvider Services;
 
-    public TestHost(Dictionary<string, string> settings = null)
+    public TestHost(Dictionary<string, string> settings = null, ILock<FileStorageEntity, uint> entityLock = null)
     {
         EntityHelper.ConnectionString = $"Data Source={Path.Combine(Root, "cms.db")};Pooling=False";
         using (var connection = new SqliteConnection(EntityHelper.ConnectionString))
@@ -66,7 +66,7 @@ public sealed class TestHost : IDisposable, IMessageBroker, ILogger
         var systemAccount = new Account { Id = 1 };
         Storage = new FileStorageProviderService<SimpleFileStorageNodeModel>(Cache, new SessionHelper(systemAccount),
             NullLogger<FileStorageProviderService<SimpleFileStorageNodeModel>>.Instance, new CmsApplicationInfo { PrivateStoragePath = Root },
-            new MimetypeHelper(), new IOHelper(), Settings, new MutationLoggerHelper(), this, new KeyedLock<FileStorageEntity, uint>());
+            new MimetypeHelper(), new IOHelper(), Settings, new MutationLoggerHelper(), this, entityLock ?? new KeyedLock<FileStorageEntity, uint>());
 
         var services = Services = new ServiceCollection()
             .AddSingleton(new EntityCollectionCache<MimetypeEntity>())
@@ -132,4 +132,20 @@ public sealed class TestHost : IDisposable, IMessageBroker, ILogger
         => Logged.Add(formatter(state, exception));
 
     public void Dispose() => Directory.Delete(Root, true);
+}
+
+/// <summary>
+/// A lock that runs Before once ahead of the action, as another upload that finishes while this one waits.
+/// </summary>
+public sealed class RacingLock : ILock<FileStorageEntity, uint>
+{
+    public Action Before;
+
+    public void DefaultWaitForLock(uint key, Action<uint> action)
+    {
+        var before = Before;
+        Before = null;
+        before?.Invoke();
+        action(key);
+    }
 }

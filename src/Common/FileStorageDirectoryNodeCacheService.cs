@@ -40,7 +40,7 @@ namespace QuaraNo.Cms.FileStorage.Api.Common
         public void ForceUpdate()
             => cacheDirectoryNodes.ForceUpdate();
 
-        #region Cache Controll
+        #region Cache Control
         public System.DateTime? UpdateTime => (cacheDirectoryNodes)?.LastUpdateDateTime;
         public int CacheCounter => _cacheCounter;
         public virtual FileStorageDirectoryNodeCacheStats GetFileStorageDirectoryNodeCacheStats => new FileStorageDirectoryNodeCacheStats()
@@ -62,11 +62,11 @@ namespace QuaraNo.Cms.FileStorage.Api.Common
 
         public virtual FileStorageNodeContainer DirectoryNodes => cacheDirectoryNodes.GetObject(() =>
         {
-            FileStorageNodeContainer _new = GetDirectoryNodeContainer();
+            FileStorageNodeContainer container = GetDirectoryNodeContainer();
             // Interlocked because builds can race with readers of CacheCounter; the counter counts
             // rebuilds, not reads.
             System.Threading.Interlocked.Increment(ref _cacheCounter);
-            return _new;
+            return container;
         });
 
         public virtual FileStorageNodeContainer GetDirectoryNodeContainer()
@@ -83,7 +83,7 @@ namespace QuaraNo.Cms.FileStorage.Api.Common
 
             FileStorageSettings settings = Settings;
 
-            EntityProjector<FileStorageNode> fileStoraveNode = EntityProjector<FileStorageNode>.CreateFromModel();
+            EntityProjector<FileStorageNode> nodeProjector = EntityProjector<FileStorageNode>.CreateFromModel();
 
             // Only directories that are current (no history pointer) and not deleted, where null
             // deleted counts as live; the left join keeps directories without access rows.
@@ -96,10 +96,10 @@ namespace QuaraNo.Cms.FileStorage.Api.Common
                     & (FileStorageFields.Deleted == null | FileStorageFields.Deleted == false)
                 )
                 .AddOrder(FileStorageFields.Id)
-                .AddGroupingAndFields(fileStoraveNode);
+                .AddGroupingAndFields(nodeProjector);
 
             List<FileStorageNode> nodes =
-                (fileStoraveNode).Merge(entityHelper, query);
+                nodeProjector.Merge(entityHelper, query);
 
             // Top-level permissions are loaded with the same helper, so both queries share one
             // connection.
@@ -112,14 +112,14 @@ namespace QuaraNo.Cms.FileStorage.Api.Common
         /// </summary>
         public List<FileStorageNodeAccess> GetTopLevelPermissions(EntityHelper entityHelper)
         {
-            EntityProjector<FileStorageNodeAccess> _permissions = EntityProjector<FileStorageNodeAccess>.CreateFromModel();
+            EntityProjector<FileStorageNodeAccess> permissionsProjector = EntityProjector<FileStorageNodeAccess>.CreateFromModel();
 
             var query = new Query()
                 .SetTable(FileStorageAccessFields.Table)
                 .AddCondition(FileStorageAccessFields.FkFileStorage == null)
-                .AddGroupingAndFields(_permissions);
+                .AddGroupingAndFields(permissionsProjector);
 
-            return _permissions.Merge(entityHelper, query);
+            return permissionsProjector.Merge(entityHelper, query);
         }
     }
 }

@@ -315,14 +315,14 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
 
     public virtual FileStorageEntity GetNode(EntityHelper entityHelper, CmsRequestContext requestContext, string pathPrefix, string path)
     {
-        var segements = SplitPath(pathPrefix, path);
-        if (segements.IsEmpty())
+        var segments = SplitPath(pathPrefix, path);
+        if (segments.IsEmpty())
             return null;
 
         var rootNodes = DirectoryNodes.RootNodes;
         FileStorageRelation foundNode = null;
         // Segments are consumed from a copy so the split list stays unchanged.
-        var list = new List<string>(segements);
+        var list = new List<string>(segments);
 
         do
         {

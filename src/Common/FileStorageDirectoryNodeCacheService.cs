@@ -41,11 +41,11 @@ namespace QuaraNo.Cms.FileStorage.Api.Common
             => cacheDirectoryNodes.ForceUpdate();
 
         #region Cache Control
-        public System.DateTime? UpdateTime => (cacheDirectoryNodes)?.LastUpdateDateTime;
+        public System.DateTime? UpdateTime => cacheDirectoryNodes?.LastUpdateDateTime;
         public int CacheCounter => _cacheCounter;
         public virtual FileStorageDirectoryNodeCacheStats GetFileStorageDirectoryNodeCacheStats => new FileStorageDirectoryNodeCacheStats()
         {
-            LastUpdateDateTime = (cacheDirectoryNodes)?.LastUpdateDateTime,
+            LastUpdateDateTime = cacheDirectoryNodes?.LastUpdateDateTime,
             CacheCounter = CacheCounter,
         };
 
@@ -81,8 +81,6 @@ namespace QuaraNo.Cms.FileStorage.Api.Common
         {
             Logger?.LogDebug("Create new DirectoryNodeContainer");
 
-            FileStorageSettings settings = Settings;
-
             EntityProjector<FileStorageNode> nodeProjector = EntityProjector<FileStorageNode>.CreateFromModel();
 
             // Only directories that are current (no history pointer) and not deleted, where null
@@ -103,7 +101,7 @@ namespace QuaraNo.Cms.FileStorage.Api.Common
 
             // Top-level permissions are loaded with the same helper, so both queries share one
             // connection.
-            return new FileStorageNodeContainer(settings).Fill(nodes, GetTopLevelPermissions(entityHelper));
+            return new FileStorageNodeContainer(Settings).Fill(nodes, GetTopLevelPermissions(entityHelper));
         }
 
         /// <summary>

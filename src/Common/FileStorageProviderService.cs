@@ -188,7 +188,7 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
 
 
         if (info.Access == FileStorageAccess.Denied)
-            throw new Exceptions.AccessDeniedException();
+            throw new AccessDeniedException();
 
         var nodes = entityInfoModelProjector.Merge(entityHelper, GetDirectoryContentQuery(fkNode));
         var container = DirectoryNodeCache.DirectoryNodes;
@@ -305,7 +305,7 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
         if (newPath[end] == '/')
             newPath.Remove(end, 1);
 
-        return (new List<string>(newPath.ToString().ToString().Split('/')));
+        return new List<string>(newPath.ToString().Split('/'));
     }
 
     public virtual FileStorageEntity GetNode(EntityHelper entityHelper, CmsRequestContext requestContext, string path)
@@ -659,7 +659,7 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
         // .../<id>/3.
         fileEntity.Revision = fileEntity.Revision + 1;
         // A new revision starts unpublished and without a semantic version.
-        fileEntity.DatePublished = default(DateTime?);
+        fileEntity.DatePublished = null;
         fileEntity.SemVersion = null;
         fileEntity.Save(entityHelper);
 
@@ -725,13 +725,12 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
         if (fileEntity.NodeType != eFileStorageNodeType.File)
             throw new Exception("Node is not a file");
 
-        var mimetypeHelper = MimetypeHelper;
         return new FileStorageFileModel
         {
             Id = fileEntity.Id,
             Filename = fileEntity.Name,
             FkMimetype = fileEntity.FkMimetype,
-            Mimetype = mimetypeHelper.List.Where(m => m.Id == fileEntity.FkMimetype).Select(m => m.Mimetype).FirstOrDefault(),
+            Mimetype = MimetypeHelper.List.Where(m => m.Id == fileEntity.FkMimetype).Select(m => m.Mimetype).FirstOrDefault(),
             Revision = fileEntity.Revision,
             File = fileEntity.GetProposedFileInfo(this)
         };
@@ -791,7 +790,7 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
         // A file has no permissions of its own; write access is judged on its parent folder
         // (PkId), while a folder is judged on itself and null means the root.
         if (entity != null && entity.NodeType == eFileStorageNodeType.File)
-            return ValidateAccess(entityHelper, requestContext, entity?.PkId) == FileStorageAccess.Write;
+            return ValidateAccess(entityHelper, requestContext, entity.PkId) == FileStorageAccess.Write;
 
         // If entity is null then we are creating something in root
         return ValidateAccess(entityHelper, requestContext, entity?.Id) == FileStorageAccess.Write;

@@ -93,8 +93,8 @@ namespace QuaraNo.Cms.FileStorage.Api.Entities
             /// Joins a file row to its access rows by id, used as a left join so directories
             /// without access rows still appear.
             /// </summary>
-            public static EntityRelation FileStorageAccess = new ForeignKeyRelation((iEntityField)Id, (iEntityField)FileStorageAccessFields.FkFileStorage);
-            public static EntityRelation Mimetype = new ForeignKeyRelation((iEntityField)FileStorageFields.FkMimetype, (iEntityField)MimetypeFields.Id);
+            public static EntityRelation FileStorageAccess = new ForeignKeyRelation(Id, FileStorageAccessFields.FkFileStorage);
+            public static EntityRelation Mimetype = new ForeignKeyRelation(FileStorageFields.FkMimetype, MimetypeFields.Id);
         }
 
         /// <summary>

@@ -551,9 +551,8 @@ public class FileStorageProviderService<T> : FileStorageService, ICacheControl w
         if (CharacterExtension.FilenameInvalidCharacters(filename))
             throw new Exception("Filename contains illegal characters. File won't be added");
 
-        // 255 matches the longest name the storage row accepts; longer names are refused before
-        // any work.
-        if (filename.Length > 255)
+        // Longer names than the storage row accepts are refused before any work.
+        if (filename.Length > FileStorageFields.Maxlength.Name)
             throw new Exception("Filename is too long to store");
 
         if (directory != null)

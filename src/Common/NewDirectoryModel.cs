@@ -1,11 +1,12 @@
 using System.ComponentModel.DataAnnotations;
 using QuaraNo.Common;
+using QuaraNo.Cms.FileStorage.Api.Entities;
 
 namespace QuaraNo.Cms.FileStorage.Api.Common
 {
     /// <summary>
-    /// FkNode and FkFile are both optional; Name is required and capped at 255 characters by
-    /// validation.
+    /// FkNode and FkFile are both optional; Name is required and capped by validation at the
+    /// length of the name column.
     /// </summary>
     public class NewDirectoryModel
     {
@@ -14,7 +15,7 @@ namespace QuaraNo.Cms.FileStorage.Api.Common
         public uint? FkFile { get; set; }
 
         [Required]
-        [MaxLength(255)]
+        [MaxLength(FileStorageFields.Maxlength.Name)]
         public string Name { get; set; }
     }
 }

@@ -7,13 +7,10 @@ using QuaraNo.Cms.Entities;
 namespace QuaraNo.Cms.FileStorage.Api.Entities
 {
     /// <summary>
-    /// Values start at Id = 0 and are implicit, so inserting or reordering members shifts every
-    /// later value.
+    /// Used to reference fields in an EntityHelper, used by FileStorageEntity. Values start at
+    /// Id = 0 and are implicit, so inserting or reordering members shifts every later value.
     /// </summary>
     [EnumEntityFieldReference(typeof(FileStorageFields))]
-    /// <summary>
-    /// Used to reference fields in an EntityHelper, used by FileStorageEntity
-    /// </summary>
     public enum FileStorageIndex
     {
         Id= 0,

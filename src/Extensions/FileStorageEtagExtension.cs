@@ -7,7 +7,7 @@ namespace QuaraNo.Cms.FileStorage.Api.Extensions
     {
         /// <summary>
         /// Tag combines the file's last write time and revision, e.g. 20240105123000 with revision
-        /// 26 gives 2024010512300001A.
+        /// 26 gives 20240105123000001A.
         /// </summary>
         public static string SuggestedETag(this FileStorageEntity entity, FileStorageService service)
         {
